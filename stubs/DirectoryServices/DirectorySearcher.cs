@@ -1,0 +1,92 @@
+// Stand-in for System.DirectoryServices.DirectorySearcher and SearchResult (an LDAP search of
+// Active Directory), which do not run here: it searches the domains kept by DirectoryStore.
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace System.DirectoryServices
+{
+    [Flags]
+    public enum AuthenticationTypes
+    {
+        None = 0,
+        Secure = 1
+    }
+
+    public enum SearchScope
+    {
+        Base = 0,
+        OneLevel = 1,
+        Subtree = 2
+    }
+
+    public class SearchResult
+    {
+        internal SearchResult(string path)
+        {
+            this.Path = path;
+        }
+
+        public string Path { get; private set; }
+    }
+
+    /// <summary>
+    /// Runs a filter of equality terms, "(attribute=value)" or "(&amp;(a=x)(b=y))", with the LDAP
+    /// escapes; values compare without case, and objectClass is the object's schema class.
+    /// </summary>
+    public class DirectorySearcher : IDisposable
+    {
+        private DirectoryEntry searchRoot;
+
+        public DirectorySearcher()
+        {
+            this.SearchScope = SearchScope.Subtree;
+        }
+
+        /// <summary>
+        /// By default the root of the domain named by USERDNSDOMAIN, else of the one domain the
+        /// store holds.
+        /// </summary>
+        public DirectoryEntry SearchRoot
+        {
+            get { return this.searchRoot ?? (this.searchRoot = new DirectoryEntry("LDAP://" + DirectoryStore.DomainDn(DirectoryStore.DefaultDomain()))); }
+            set { this.searchRoot = value; }
+        }
+
+        public SearchScope SearchScope { get; set; }
+
+        public string Filter { get; set; }
+
+        public SearchResult FindOne()
+        {
+            DirectoryEntry root = this.SearchRoot;
+            List<KeyValuePair<string, string>> terms = Regex.Matches(this.Filter, @"\(([^()&|!=]+)=([^()]*)\)").Cast<Match>()
+                .Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, Regex.Replace(m.Groups[2].Value, @"\\([0-9a-fA-F]{2})", e => ((char)Convert.ToInt32(e.Groups[1].Value, 16)).ToString())))
+                .ToList();
+
+            StoredObject found = DirectoryStore.Load(DirectoryStore.Ldap, root.Container)
+                .FirstOrDefault(t => this.InScope(t.Key, root.Key) && terms.All(term => DirectoryStore.Same(term.Key, "objectClass")
+                    ? DirectoryStore.Same(t.SchemaClassName, term.Value)
+                    : t.Properties.Any(p => DirectoryStore.Same(p.Key, term.Key) && DirectoryStore.Same(p.Value, term.Value))));
+
+            return found == null ? null : new SearchResult("LDAP://" + found.Key);
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private bool InScope(string dn, string rootDn)
+        {
+            switch (this.SearchScope)
+            {
+                case SearchScope.Base:
+                    return DirectoryStore.Same(dn, rootDn);
+                case SearchScope.OneLevel:
+                    return DirectoryStore.Same(DirectoryStore.Parent(dn), rootDn);
+                default:
+                    return DirectoryStore.Same(dn, rootDn) || dn.EndsWith("," + rootDn, StringComparison.OrdinalIgnoreCase);
+            }
+        }
+    }
+}

@@ -524,8 +524,9 @@ namespace Melnozo.Win.Core.Classes
             ActiveDirectoryAccessRule denyAccessRuleWorld = new ActiveDirectoryAccessRule(worldSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
             ActiveDirectoryAccessRule allowAccessRuleSelf = new ActiveDirectoryAccessRule(selfSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Allow, canNotChangePasswordGuid);
             ActiveDirectoryAccessRule denyAccessRuleSelf = new ActiveDirectoryAccessRule(selfSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
-            // Only explicit rules are read, and their identities come back as NTAccount values.
-            AuthorizationRuleCollection ac = sec.GetAccessRules(true, false, typeof(NTAccount));
+            // Only explicit rules are read, and their identities come back as SIDs, the form the
+            // rules above are compared in.
+            AuthorizationRuleCollection ac = sec.GetAccessRules(true, false, typeof(SecurityIdentifier));
             bool foundMatchDenyWorld = false;
             bool foundMatchDenySelf = false;
 

@@ -1213,22 +1213,19 @@ namespace Melnozo.Win.Core.Utilities
                 var lineFromNode = "";
                 var attributeToEscape = "";
 
-                // Lines before the failing line are joined with no separator, so their line breaks
-                // are lost in the result.
+                // ReadLine drops each line's break, so the break is put back after every line.
                 for (var i = 0L; i < lineNumber - 1; i++)
                 {
                     lineFromNode = reader.ReadLine();
 
-                    modifiedXml += lineFromNode;
+                    modifiedXml += lineFromNode + "\n";
                 }
 
                 lineFromNode = reader.ReadLine();
 
-                // Position 0 counts as "not found", so a '&' at the very start of the line is
-                // never escaped.
                 var position = lineFromNode.IndexOf("&");
 
-                if (position > 0)
+                if (position >= 0)
                 {
                     attributeToEscape = "&amp;";
                 }
@@ -1248,7 +1245,7 @@ namespace Melnozo.Win.Core.Utilities
                 // throwOnError false the method then returns only the lines read so far.
                 lineFromNode = lineFromNode.Substring(0, position) + attributeToEscape + lineFromNode.Substring(position + 1);
 
-                modifiedXml = modifiedXml + lineFromNode + reader.ReadToEnd();
+                modifiedXml = modifiedXml + lineFromNode + "\n" + reader.ReadToEnd();
             }
             catch
             {
@@ -1366,16 +1363,16 @@ namespace Melnozo.Win.Core.Utilities
 
             try
             {
-                // &amp; is replaced before &lt;, so "&amp;lt;" becomes "<" rather than "&lt;"; no
-                // other entities are decoded.
-                if (tmpXml.Contains("&amp;"))
-                {
-                    tmpXml = tmpXml.Replace("&amp;", "&");
-                }
-
+                // &lt; is replaced before &amp;, so "&amp;lt;" becomes "&lt;"; no other entities
+                // are decoded.
                 if (tmpXml.Contains("&lt;"))
                 {
                     tmpXml = tmpXml.Replace("&lt;", "<");
+                }
+
+                if (tmpXml.Contains("&amp;"))
+                {
+                    tmpXml = tmpXml.Replace("&amp;", "&");
                 }
             }
             catch

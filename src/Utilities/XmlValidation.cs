@@ -201,14 +201,15 @@ namespace Melnozo.Win.Core.Utilities
             {
                 var settings = new XmlReaderSettings();
 
-                // The DTD text is added to the schema set as if it were XSD, so Add fails or the
-                // set never applies; DTD checking uses only a DOCTYPE inside xml, and the reader's
-                // default settings for DTD processing decide whether that parses.
-                settings.Schemas.Add(null, XmlUtility.GetXmlReader(dtd, throwOnError));
+                settings.DtdProcessing = DtdProcessing.Parse;
                 settings.ValidationType = ValidationType.DTD;
                 settings.ValidationEventHandler += new ValidationEventHandler(ValidationHandler);
 
-                var reader = XmlReader.Create(XmlUtility.GetStringReader(xml, throwOnError), settings);
+                // The DTD text becomes the internal subset of a document type named after xml's
+                // root element, put in place of xml's declaration, so the reader validates against it.
+                var root = XmlUtility.GetDocument(xml, throwOnError).DocumentElement.Name;
+                var body = xml.TrimStart().StartsWith("<?xml") ? xml.Substring(xml.IndexOf("?>") + 2) : xml;
+                var reader = XmlReader.Create(XmlUtility.GetStringReader("<!DOCTYPE " + root + " [" + dtd + "]>" + body, throwOnError), settings);
 
                 flag = true;
 

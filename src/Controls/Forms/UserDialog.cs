@@ -267,7 +267,7 @@ namespace Melnozo.Win.Core.Controls.Forms
 
             // The wrapper is disposed right after listing. A group it does not know leaves adUsers
             // null, and the list then stays empty.
-            using (UserWrapper userWrapper = new UserWrapper())
+            using (UserWrapper userWrapper = new UserWrapper(this.txtServer.Text))
             {
                 if (userWrapper.ExistsGroup(group))
                 {

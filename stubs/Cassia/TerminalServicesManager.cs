@@ -163,11 +163,11 @@ namespace Melnozo.Win.Core.Cassia
         }
 
         /// <summary>
-        /// The sessions' fields; no file means no sessions.
+        /// The sessions' fields; a file that cannot be read, or is missing, is the server's failure.
         /// </summary>
         public static IEnumerable<string[]> Read()
         {
-            return File.Exists(FilePath) ? File.ReadAllLines(FilePath).Where(IsSession).Select(t => t.Split('|')).ToList() : new List<string[]>();
+            return File.ReadAllLines(FilePath).Where(IsSession).Select(t => t.Split('|')).ToList();
         }
 
         /// <summary>

@@ -52,6 +52,9 @@ namespace Melnozo.Win.Core.Controls
             base.OnMouseDown(e);
         }
 
+        /// <summary>
+        /// Windows raises Click before MouseUp, so the selection is back for the click handlers.
+        /// </summary>
         protected override void OnClick(System.EventArgs e)
         {
             this.RestoreBlankAreaSelection();

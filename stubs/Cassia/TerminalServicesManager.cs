@@ -63,6 +63,7 @@ namespace Melnozo.Win.Core.Cassia
     internal sealed class TerminalServicesSession : ITerminalServicesSession
     {
         private readonly string server;
+        private readonly IList<ITerminalServicesProcess> processes;
 
         public TerminalServicesSession(string[] fields)
         {
@@ -77,7 +78,7 @@ namespace Melnozo.Win.Core.Cassia
             this.ConnectTime = SessionsFile.ParseTime(fields[8]);
             this.DisconnectTime = SessionsFile.ParseTime(fields[9]);
             this.LastInputTime = SessionsFile.ParseTime(fields[10]);
-            this.Processes = fields[11].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+            this.processes = fields[11].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(t => (ITerminalServicesProcess)new TerminalServicesProcess(t.Trim()))
                 .ToList();
         }
@@ -110,11 +111,9 @@ namespace Melnozo.Win.Core.Cassia
             get { return this.LastInputTime.HasValue ? DateTime.Now - this.LastInputTime.Value : TimeSpan.Zero; }
         }
 
-        private IList<ITerminalServicesProcess> Processes { get; set; }
-
         public IList<ITerminalServicesProcess> GetProcesses()
         {
-            return this.Processes;
+            return this.processes;
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace System.DirectoryServices
         /// <summary>
         /// The computer or the domain root itself, which the store keeps no object for.
         /// </summary>
-        internal bool IsRoot
+        private bool IsRoot
         {
             get { return this.Key == null || (this.Provider == DirectoryStore.Ldap && DirectoryStore.Same(this.Key, DirectoryStore.DomainDn(this.Container))); }
         }
@@ -205,9 +205,6 @@ namespace System.DirectoryServices
 
         public void Dispose()
         {
-            this.stored = null;
-            this.properties = null;
-            this.security = null;
         }
 
         internal static COMException NoSuchObject()

@@ -9,14 +9,11 @@ namespace System.DirectoryServices
     [Flags]
     public enum AuthenticationTypes
     {
-        None = 0,
         Secure = 1
     }
 
     public enum SearchScope
     {
-        Base = 0,
-        OneLevel = 1,
         Subtree = 2
     }
 
@@ -32,7 +29,8 @@ namespace System.DirectoryServices
 
     /// <summary>
     /// Runs a filter of equality terms, "(attribute=value)" or "(&amp;(a=x)(b=y))", with the LDAP
-    /// escapes; values compare without case, and objectClass is the object's schema class.
+    /// escapes, over the subtree of SearchRoot; values compare without case, and objectClass is
+    /// the object's schema class.
     /// </summary>
     public class DirectorySearcher : IDisposable
     {
@@ -65,7 +63,7 @@ namespace System.DirectoryServices
                 .ToList();
 
             StoredObject found = DirectoryStore.Load(DirectoryStore.Ldap, root.Container)
-                .FirstOrDefault(t => this.InScope(t.Key, root.Key) && terms.All(term => DirectoryStore.Same(term.Key, "objectClass")
+                .FirstOrDefault(t => (DirectoryStore.Same(t.Key, root.Key) || t.Key.EndsWith("," + root.Key, StringComparison.OrdinalIgnoreCase)) && terms.All(term => DirectoryStore.Same(term.Key, "objectClass")
                     ? DirectoryStore.Same(t.SchemaClassName, term.Value)
                     : t.Properties.Any(p => DirectoryStore.Same(p.Key, term.Key) && DirectoryStore.Same(p.Value, term.Value))));
 
@@ -74,19 +72,6 @@ namespace System.DirectoryServices
 
         public void Dispose()
         {
-        }
-
-        private bool InScope(string dn, string rootDn)
-        {
-            switch (this.SearchScope)
-            {
-                case SearchScope.Base:
-                    return DirectoryStore.Same(dn, rootDn);
-                case SearchScope.OneLevel:
-                    return DirectoryStore.Same(DirectoryStore.Parent(dn), rootDn);
-                default:
-                    return DirectoryStore.Same(dn, rootDn) || dn.EndsWith("," + rootDn, StringComparison.OrdinalIgnoreCase);
-            }
         }
     }
 }

@@ -83,7 +83,8 @@ namespace System.DirectoryServices
         }
 
         /// <summary>
-        /// The one value, an object[] for several, null for none; setting replaces them all.
+        /// The one value, an object[] for several, null for none; setting replaces them with one
+        /// value, or with none for null.
         /// </summary>
         public object Value
         {
@@ -91,11 +92,7 @@ namespace System.DirectoryServices
             set
             {
                 this.values.Clear();
-                if (value is object[])
-                {
-                    this.values.AddRange(((object[])value).Select(AsStored));
-                }
-                else if (value != null)
+                if (value != null)
                 {
                     this.values.Add(AsStored(value));
                 }

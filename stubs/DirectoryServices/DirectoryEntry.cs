@@ -195,8 +195,7 @@ namespace System.DirectoryServices
             {
                 if (!objects.Any(t => DirectoryStore.Same(t.Key, dn)))
                 {
-                    string[] rdn = dn.Split(',')[0].Split('=');
-                    objects.Add(DirectoryStore.NewObject(dn, DirectoryStore.Same(rdn[0], "OU") ? "organizationalUnit" : "container", rdn[0].ToLowerInvariant(), rdn[1], "name", rdn[1]));
+                    objects.Add(DirectoryStore.NewLdapObject(dn, dn.StartsWith("OU=", StringComparison.OrdinalIgnoreCase) ? "organizationalUnit" : "container"));
                 }
             }
 
@@ -266,8 +265,7 @@ namespace System.DirectoryServices
             }
             else
             {
-                string[] rdn = key.Split(',')[0].Split('=');
-                stored = DirectoryStore.NewObject(key, schemaClassName, rdn[0], rdn[1], "name", rdn[1]);
+                stored = DirectoryStore.NewLdapObject(key, schemaClassName);
             }
 
             return new DirectoryEntry(this.parent, stored);

@@ -171,6 +171,16 @@ namespace System.DirectoryServices
             return stored;
         }
 
+        /// <summary>
+        /// An LDAP object with its naming attribute and name taken from its RDN: CN=alice gives
+        /// cn=alice and name=alice.
+        /// </summary>
+        public static StoredObject NewLdapObject(string dn, string schemaClassName)
+        {
+            string[] rdn = dn.Split(',')[0].Split('=');
+            return NewObject(dn, schemaClassName, rdn[0].ToLowerInvariant(), rdn[1], "name", rdn[1]);
+        }
+
         private static string FileOf(string provider, string container)
         {
             return Path.Combine(Folder, provider.ToLowerInvariant(), container.ToLowerInvariant());

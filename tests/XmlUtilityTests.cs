@@ -112,6 +112,9 @@ namespace Melnozo.Win.Core.Tests
             // A '&' that opens a line, and the line breaks around the mended line, are kept.
             Assert.Equal("<a>\n&amp;b</a>", XmlUtility.EscapeXml("<a>\n&b</a>", true));
             Assert.Equal("<a>one\ntwo &amp; three\nfour &amp; five\nsix</a>", XmlUtility.EscapeXml("<a>one\ntwo & three\nfour & five\nsix</a>", true));
+            // Two bare '&' on one line: the escape written by the first pass is skipped.
+            Assert.Equal("<memo><to>Sales &amp; Marketing &amp; Support</to><body>Q&amp;A</body></memo>",
+                XmlUtility.EscapeXml("<memo>\n<to>Sales & Marketing & Support</to>\n<body>Q&A</body>\n</memo>", true));
 
             Assert.Equal("<a>&lt; & <</a>", XmlUtility.UnescapeXml("<a>&amp;lt; &amp; &lt;</a>", true));
             Assert.Equal("<a>\n  <b>&lt;</b>\n</a>", XmlUtility.UnescapeXml("<a><b>&amp;lt;</b></a>", true, true).Replace("\r\n", "\n"));

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace Melnozo.Win.Core.Utilities
@@ -1223,7 +1224,10 @@ namespace Melnozo.Win.Core.Utilities
 
                 lineFromNode = reader.ReadLine();
 
-                var position = lineFromNode.IndexOf("&");
+                // A '&' that already begins a reference, such as an escape written by an earlier
+                // pass, is skipped.
+                var match = Regex.Match(lineFromNode, "&(?!(amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)");
+                var position = match.Success ? match.Index : -1;
 
                 if (position >= 0)
                 {

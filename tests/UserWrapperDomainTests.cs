@@ -56,9 +56,8 @@ namespace Melnozo.Win.Core.Tests
                 Assert.Equal(new object[] { "bob", "Bob Jones", "Helpdesk", true, true, true },
                     new object[] { bob.Name, bob.FullName, bob.Group, bob.Enabled, bob.CanNotChangePassword, bob.ProfileExists });
                 IDictionary<string, string> props = users.LoadUserProperties("Helpdesk", "bob");
-                // Enable (544) | UF_NORMAL_ACCOUNT | UF_PASSWD_NEVER_EXPIRES; the directory spells
-                // description in lower case, so UserObject's Description stays empty.
-                Assert.Equal(new[] { "66080", "Bob", "Jones", "Engineer", string.Empty },
+                // Enable (544) | UF_NORMAL_ACCOUNT | UF_PASSWD_NEVER_EXPIRES.
+                Assert.Equal(new[] { "66080", "Bob", "Jones", "Engineer", "Engineer" },
                     new[] { props["userAccountControl"], props["givenName"], props["sn"], props["description"], bob.Description });
                 Assert.Equal("cn=bob", users.ListUser("Domain Users").Single().Key);
                 Assert.Equal("CN=Helpdesk", users.ListUser("Helpdesk")["cn=bob"]);
@@ -91,7 +90,7 @@ namespace Melnozo.Win.Core.Tests
                 users.EditUser("bob", "Better2", "Manager", "Robert Jones", "Domain Users", false, false, true);
 
                 UserWrapper.UserObject bob = users.LoadUserObject("Domain Users", "bob");
-                Assert.Equal(new object[] { "Robert Jones", false, false }, new object[] { bob.FullName, bob.Enabled, bob.CanNotChangePassword });
+                Assert.Equal(new object[] { "Robert Jones", "Manager", false, false }, new object[] { bob.FullName, bob.Description, bob.Enabled, bob.CanNotChangePassword });
                 IDictionary<string, string> props = users.LoadUserProperties("Domain Users", "bob");
                 Assert.Equal(new[] { "546", "Robert", "Manager" }, new[] { props["userAccountControl"], props["givenName"], props["description"] });
                 Assert.True(users.CheckPassword("bob", "Better2"));

@@ -76,6 +76,8 @@ namespace Melnozo.Win.Core.Classes
 
         readonly string ATTRIBUTE_PRINCIPAL_NAME = "userPrincipalName";
 
+        readonly string ATTRIBUTE_DOMAIN_DESCRIPTION = "description";
+
         /// <summary>
         /// Same name as ATTRIBUTE_USER_FLAGS4. It serves as the write target for AccountStatus and
         /// as the key for the computed active state in domain loads.
@@ -593,7 +595,7 @@ namespace Melnozo.Win.Core.Classes
             return new UserObject(
                 props.ContainsKey(this.ATTRIBUTE_SAM_NAME) ? props[this.ATTRIBUTE_SAM_NAME] : string.Empty,
                 props.ContainsKey(this.ATTRIBUTE_DISPLAY_NAME) ? props[this.ATTRIBUTE_DISPLAY_NAME] : string.Empty,
-                props.ContainsKey(this.ATTRIBUTE_DESCRIPTION) ? props[this.ATTRIBUTE_DESCRIPTION] : string.Empty,
+                props.ContainsKey(this.ATTRIBUTE_DOMAIN_DESCRIPTION) ? props[this.ATTRIBUTE_DOMAIN_DESCRIPTION] : string.Empty,
                 props.ContainsKey(this.ATTRIBUTE_GROUP) ? props[this.ATTRIBUTE_GROUP] : string.Empty,
                 props.ContainsKey(this.ATTRIBUTE_IS_ACTIVE) ? props[this.ATTRIBUTE_IS_ACTIVE] : string.Empty,
                 props.ContainsKey(this.ATTRIBUTE_CAN_NOT_CHANGE_PASSWORD) ? props[this.ATTRIBUTE_CAN_NOT_CHANGE_PASSWORD] : string.Empty,

@@ -48,6 +48,9 @@ namespace Melnozo.Win.Core.Tests
                 Assert.Equal("Users", users.ListUser("Users")["alice"]);
                 Assert.True(users.ExistsUser("alice"));
                 Assert.True(users.CheckPassword("alice", "Secret1"));
+
+                users.AddUser("bob", "Secret2", string.Empty, "Bob", "Users", false, false);
+                Assert.False(users.LoadUserObject("Users", "bob").Enabled);
             }
         }
 

@@ -33,14 +33,18 @@ namespace Melnozo.Win.Core.Tests
             {
                 users.AddUser("bob", "Secret2", "Engineer", "Bob Jones", "Helpdesk", true, false);
 
-                // The listing runs through the WinNT code against the root, which names its
+                // The group listing runs through the WinNT code against the root, which names its
                 // children by their RDNs and holds only the groups made directly under it.
                 Assert.Equal(new[] { "CN=Domain Users", "CN=Helpdesk" }, users.ListGroup(true));
                 Assert.Empty(users.EnsureGroup(new[] { "Domain Users" }));
                 Assert.True(users.ExistsGroup("Helpdesk"));
                 Assert.False(users.ExistsGroup("Nobody"));
-                Assert.Equal(new Dictionary<string, string> { { "cn=bob", "CN=Helpdesk" } }, users.ListUser(new[] { "Helpdesk", "Domain Users" }));
-                Assert.Throws<Win32Exception>(() => users.ListUserObject("Helpdesk"));
+
+                // Users are found through the directory search, by their account names.
+                Assert.Equal(new Dictionary<string, string> { { "bob", "Helpdesk" } }, users.ListUser(new[] { "Helpdesk", "Domain Users" }));
+                UserWrapper.UserObject bob = users.ListUserObject("Helpdesk").Single();
+                Assert.Equal(new object[] { "bob", "Bob Jones", "Helpdesk", true }, new object[] { bob.Name, bob.FullName, bob.Group, bob.Enabled });
+                Assert.Equal(new[] { "bob" }, users.ListUserObject(new[] { "Nobody", "Domain Users" }, "jones").Select(t => t.Name));
             }
         }
 
@@ -56,11 +60,12 @@ namespace Melnozo.Win.Core.Tests
                 Assert.Equal(new object[] { "bob", "Bob Jones", "Helpdesk", true, true, true },
                     new object[] { bob.Name, bob.FullName, bob.Group, bob.Enabled, bob.CanNotChangePassword, bob.ProfileExists });
                 IDictionary<string, string> props = users.LoadUserProperties("Helpdesk", "bob");
-                // Enable (544) | UF_NORMAL_ACCOUNT | UF_PASSWD_NEVER_EXPIRES.
-                Assert.Equal(new[] { "66080", "Bob", "Jones", "Engineer", "Engineer" },
+                // UF_NORMAL_ACCOUNT | UF_PASSWD_NEVER_EXPIRES, without UF_PASSWD_NOT_REQD once the
+                // password is set.
+                Assert.Equal(new[] { "66048", "Bob", "Jones", "Engineer", "Engineer" },
                     new[] { props["userAccountControl"], props["givenName"], props["sn"], props["description"], bob.Description });
-                Assert.Equal("cn=bob", users.ListUser("Domain Users").Single().Key);
-                Assert.Equal("CN=Helpdesk", users.ListUser("Helpdesk")["cn=bob"]);
+                Assert.Equal("bob", users.ListUser("Domain Users").Single().Key);
+                Assert.Equal("Helpdesk", users.ListUser("Helpdesk")["bob"]);
                 Assert.True(users.ExistsUser("bob"));
 
                 Assert.Throws<ValidationException>(() => users.AddUser("Bob", "Secret3", string.Empty, "Bob", "Helpdesk", true, false));
@@ -92,12 +97,12 @@ namespace Melnozo.Win.Core.Tests
                 UserWrapper.UserObject bob = users.LoadUserObject("Domain Users", "bob");
                 Assert.Equal(new object[] { "Robert Jones", "Manager", false, false }, new object[] { bob.FullName, bob.Description, bob.Enabled, bob.CanNotChangePassword });
                 IDictionary<string, string> props = users.LoadUserProperties("Domain Users", "bob");
-                Assert.Equal(new[] { "546", "Robert", "Manager" }, new[] { props["userAccountControl"], props["givenName"], props["description"] });
+                Assert.Equal(new[] { "514", "Robert", "Manager" }, new[] { props["userAccountControl"], props["givenName"], props["description"] });
                 Assert.True(users.CheckPassword("bob", "Better2"));
                 Assert.False(users.CheckPassword("bob", "Secret2"));
 
                 users.EditUser("bob", null, null, null, "Domain Users", true, true, false);
-                Assert.Equal("66080", users.LoadUserProperties("Domain Users", "bob")["userAccountControl"]);
+                Assert.Equal("66048", users.LoadUserProperties("Domain Users", "bob")["userAccountControl"]);
                 Assert.True(users.LoadUserObject("Domain Users", "bob").CanNotChangePassword);
 
                 Assert.Throws<ValidationException>(() => users.EditUser("ghost", null, null, null, "Domain Users", true, false, false));

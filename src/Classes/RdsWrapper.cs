@@ -87,7 +87,8 @@ namespace Melnozo.Win.Core.Classes
 
         /// <summary>
         /// A blank name or this machine's own name, in any case, selects the local server. Any
-        /// other name is treated as a remote host. The connection is not opened here.
+        /// other name is treated as a remote host, whose connection is opened here and closed by
+        /// Dispose.
         /// </summary>
         public RdsWrapper(string serverName)
         {
@@ -98,6 +99,7 @@ namespace Melnozo.Win.Core.Classes
                 && !Environment.MachineName.Equals(serverName, StringComparison.InvariantCultureIgnoreCase))
             {
                 this.rdsServer = terminalServicesManager.GetRemoteServer(serverName);
+                this.rdsServer.Open();
             }
             else
             {

@@ -165,6 +165,8 @@ namespace Melnozo.Win.Core.Classes
 
         /// <summary>
         /// These are whole flag values, written through ATTRIBUTE_IS_ACTIVE, not bits to OR in.
+        /// PASSWD_NOT_REQD lets a new domain account be stored before its password is set; the
+        /// domain add and edit methods clear it once the account has one.
         /// </summary>
         public enum AccountStatus
         {
@@ -358,11 +360,13 @@ namespace Melnozo.Win.Core.Classes
 
             using (DirectorySearcher searcher = new DirectorySearcher())
             {
-                var node = new DirectoryEntry(searcher.SearchRoot.Path.Insert(7, string.Format("OU={0},", ActiveDirectoryUserNode)), this.ActiveDirectoryUsername, this.ActiveDirectoryPassword, AuthenticationTypes.Secure);
-                // The new child is named "cn=<objectName>" and lives only in memory until the
-                // caller commits it. Callers set sAMAccountName and the other attributes before
-                // the first CommitChanges.
-                domainObject = node.Children.Add(string.Format("{0}={1}", ATTRIBUTE_CHILD_NAME, objectName), objectClass);
+                using (var node = new DirectoryEntry(searcher.SearchRoot.Path.Insert(7, string.Format("OU={0},", ActiveDirectoryUserNode)), this.ActiveDirectoryUsername, this.ActiveDirectoryPassword, AuthenticationTypes.Secure))
+                {
+                    // The new child is named "cn=<objectName>" and lives only in memory until the
+                    // caller commits it. Callers set sAMAccountName and the other attributes before
+                    // the first CommitChanges.
+                    domainObject = node.Children.Add(string.Format("{0}={1}", ATTRIBUTE_CHILD_NAME, objectName), objectClass);
+                }
             }
 
             return domainObject;
@@ -637,11 +641,13 @@ namespace Melnozo.Win.Core.Classes
                     {
                         foreach (object member in (System.Collections.IEnumerable)members)
                         {
-                            DirectoryEntry memberEntry = new DirectoryEntry(member);
-                            if (memberEntry.Name.ToLower().Equals(deUser.Name.ToLower()))
+                            using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                             {
-                                isMember = true;
-                                break;
+                                if (memberEntry.Name.ToLower().Equals(deUser.Name.ToLower()))
+                                {
+                                    isMember = true;
+                                    break;
+                                }
                             }
                         }
                     }
@@ -670,11 +676,13 @@ namespace Melnozo.Win.Core.Classes
                     {
                         foreach (object member in (System.Collections.IEnumerable)members)
                         {
-                            DirectoryEntry memberEntry = new DirectoryEntry(member);
-                            if (memberEntry.Name.ToLower().Equals(deUser.Name.ToLower()))
+                            using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                             {
-                                isMember = true;
-                                break;
+                                if (memberEntry.Name.ToLower().Equals(deUser.Name.ToLower()))
+                                {
+                                    isMember = true;
+                                    break;
+                                }
                             }
                         }
                     }
@@ -725,9 +733,9 @@ namespace Melnozo.Win.Core.Classes
 
         /// <summary>
         /// Logs on, loads the profile and logs off, in that order. LoadUserProfile relies on the
-        /// hToken that LogonUser sets, and LogoffUser releases both handles. Loading a profile that
-        /// does not yet exist creates it. Domain accounts use a network logon and local accounts an
-        /// interactive one.
+        /// hToken that LogonUser sets, and LogoffUser releases both handles, also when the load
+        /// fails. Loading a profile that does not yet exist creates it. Domain accounts use a
+        /// network logon and local accounts an interactive one.
         /// </summary>
         private void CreateUserProfile(string username, string password)
         {
@@ -740,9 +748,14 @@ namespace Melnozo.Win.Core.Classes
                 this.LogonUser(this.DomainOrWorkgroup, username, password, LogonType.Interactive, LogonProvider.Default);
             }
 
-            this.LoadUserProfile(username);
-
-            this.LogoffUser(username);
+            try
+            {
+                this.LoadUserProfile(username);
+            }
+            finally
+            {
+                this.LogoffUser(username);
+            }
         }
 
         #endregion
@@ -1083,9 +1096,28 @@ namespace Melnozo.Win.Core.Classes
             return this.EnsureWorkgroupGroup(groups);
         }
 
+        /// <summary>
+        /// The group is looked up through the directory search, as the other domain lookups are,
+        /// and every error is reported as false.
+        /// </summary>
         private bool ExistsDomainGroup(string group)
         {
-            return this.ExistsWorkgroupGroup(group);
+            bool exists;
+
+            try
+            {
+                using (DirectoryEntry groupEntry = this.GetDomainDirectoryObject(group, this.OBJECT_GROUP))
+                {
+                    exists = groupEntry != null;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Write(ex.ToString());
+                exists = false;
+            }
+
+            return exists;
         }
 
         #endregion
@@ -1093,26 +1125,106 @@ namespace Melnozo.Win.Core.Classes
         #region DOMAIN USER MODULE
 
         /// <summary>
-        /// Domain user listing goes through the workgroup code against the same userDirectory.
+        /// Groups are read in list order, and the first group a user appears in wins, as in the
+        /// workgroup listing.
         /// </summary>
         private IDictionary<string, string> ListDomainUser(IList<string> groups)
         {
-            return this.ListWorkgroupUser(groups);
+            IDictionary<string, string> users = null;
+
+            try
+            {
+                users = new Dictionary<string, string>();
+                foreach (string group in groups)
+                {
+                    foreach (KeyValuePair<string, string> user in ListDomainUser(group))
+                    {
+                        if (!users.ContainsKey(user.Key))
+                        {
+                            users.Add(user);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Write(ex.ToString());
+                throw new Melnozo.Win.Core.Exceptions.Win32Exception(WINDOWS_USER_LIST_EXCEPTION_MSG, ex);
+            }
+
+            return users;
         }
 
+        /// <summary>
+        /// Keys are the members' sAMAccountNames, the names the other domain lookups take, and
+        /// values the group name. The group is found through the directory search; an unknown
+        /// group has no members.
+        /// </summary>
         private IDictionary<string, string> ListDomainUser(string group)
         {
-            return this.ListWorkgroupUser(group);
+            IDictionary<string, string> userList = null;
+
+            try
+            {
+                userList = new Dictionary<string, string>();
+                using (DirectoryEntry groupEntry = this.GetDomainDirectoryObject(group, this.OBJECT_GROUP))
+                {
+                    if (groupEntry != null)
+                    {
+                        object members = groupEntry.Invoke(this.ACTION_GET_MEMBERS, null);
+                        foreach (object member in (System.Collections.IEnumerable)members)
+                        {
+                            using (DirectoryEntry memberEntry = new DirectoryEntry(member))
+                            {
+                                // The directory spells the class "user".
+                                if (this.OBJECT_USER.Equals(memberEntry.SchemaClassName, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    userList.Add(memberEntry.Properties[this.ATTRIBUTE_SAM_NAME].Value.ToString(), group);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Write(ex.ToString());
+                throw new Melnozo.Win.Core.Exceptions.Win32Exception(this.WINDOWS_USER_LIST_EXCEPTION_MSG, ex);
+            }
+
+            return userList;
         }
 
         private IList<UserObject> ListDomainUserObject(IList<string> groups)
         {
-            return this.ListWorkgroupUserObject(groups);
+            IList<UserObject> users = null;
+
+            try
+            {
+                IDictionary<string, string> userList = ListDomainUser(groups);
+
+                users = new List<UserObject>();
+
+                foreach (KeyValuePair<string, string> principal in userList)
+                {
+                    // Existence is not checked again because the names come from group membership.
+                    IDictionary<string, string> props = LoadDomainUserProperties(principal.Value, principal.Key, false);
+
+                    users.Add(PrepareDomainUserObject(props));
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Write(ex.ToString());
+                throw new Melnozo.Win.Core.Exceptions.Win32Exception(this.WINDOWS_USER_LIST_EXCEPTION_MSG, ex);
+            }
+
+            return users;
         }
 
         private IList<UserObject> ListDomainUserObject(string group)
         {
-            return this.ListWorkgroupUserObject(group);
+            return this.ListDomainUserObject(new List<string> { group });
         }
 
         /// <summary>
@@ -1311,6 +1423,10 @@ namespace Melnozo.Win.Core.Classes
                         throw new Melnozo.Win.Core.Exceptions.SecurityException(WINDOWS_USER_PASSWORD_POLICY_EXCEPTION_MSG, ex);
                     }
 
+                    // With its password set, the account no longer needs PASSWD_NOT_REQD.
+                    SetDomainProperty(user, attributeName, bitFlags & ~(int)AccountOptions.UF_PASSWD_NOT_REQD);
+                    user.CommitChanges();
+
                     // Add user to the group
                     try
                     {
@@ -1418,7 +1534,8 @@ namespace Melnozo.Win.Core.Classes
                     // The flags are read after the first commit, so they include whatever that
                     // commit stored. LDAP attribute names ignore case, so ATTRIBUTE_IS_ACTIVE and
                     // userAccountControl name the same attribute. A stored 546 becomes 546 | 65536
-                    // = 66082 when canNotChangePassword is set.
+                    // = 66082 when canNotChangePassword is set, and is written without
+                    // PASSWD_NOT_REQD (32) as 66050, since the account has its password.
                     int bitFlags = GetUserFlagsValue(user.Properties, attributeName);
 
                     // Configure the can not change password flag
@@ -1435,7 +1552,7 @@ namespace Melnozo.Win.Core.Classes
                         this.SetDomainUserCanNotChangePassword(user, canNotChangePassword);
                     }
 
-                    SetDomainProperty(user, attributeName, bitFlags);
+                    SetDomainProperty(user, attributeName, bitFlags & ~(int)AccountOptions.UF_PASSWD_NOT_REQD);
 
                     user.CommitChanges();
 
@@ -1544,6 +1661,9 @@ namespace Melnozo.Win.Core.Classes
                     Console.Write(ex.ToString());
                     throw new Melnozo.Win.Core.Exceptions.SecurityException(WINDOWS_USER_PASSWORD_DID_NOT_MATCH_EXCEPTION_MSG, ex);
                 }
+
+                // The token only proves the password, so it is released at once.
+                this.LogoffUser(username);
             }
             catch (Melnozo.Win.Core.Exceptions.SecurityException ex)
             {
@@ -1586,6 +1706,8 @@ namespace Melnozo.Win.Core.Classes
                     Console.Write(ex.ToString());
                     throw new Melnozo.Win.Core.Exceptions.SecurityException(WINDOWS_USER_PASSWORD_DID_NOT_MATCH_EXCEPTION_MSG, ex);
                 }
+
+                this.LogoffUser(username);
 
                 using (DirectoryEntry user = this.GetDomainDirectoryObject(username, this.OBJECT_USER))
                 {
@@ -2052,7 +2174,13 @@ namespace Melnozo.Win.Core.Classes
                         bitFlags |= 512 | 65536;
                     }
 
-                    user.Properties[attributeName].Add(bitFlags);
+                    // (UF_ACCOUNT_DISABLE = 2)
+                    if (!enabled)
+                    {
+                        bitFlags |= 2;
+                    }
+
+                    user.Properties[attributeName].Value = bitFlags;
 
                     user.CommitChanges();
 
@@ -2210,7 +2338,7 @@ namespace Melnozo.Win.Core.Classes
                         }
                     }
 
-                    user.Properties[attributeName].Add(bitFlags);
+                    user.Properties[attributeName].Value = bitFlags;
 
                     user.CommitChanges();
 
@@ -2305,6 +2433,9 @@ namespace Melnozo.Win.Core.Classes
                     Console.Write(ex.ToString());
                     throw new Melnozo.Win.Core.Exceptions.SecurityException(WINDOWS_USER_PASSWORD_DID_NOT_MATCH_EXCEPTION_MSG, ex);
                 }
+
+                // The token only proves the password, so it is released at once.
+                this.LogoffUser(username);
             }
             catch (Melnozo.Win.Core.Exceptions.SecurityException ex)
             {
@@ -2344,6 +2475,8 @@ namespace Melnozo.Win.Core.Classes
                     Console.Write(ex.ToString());
                     throw new Melnozo.Win.Core.Exceptions.SecurityException(WINDOWS_USER_PASSWORD_DID_NOT_MATCH_EXCEPTION_MSG, ex);
                 }
+
+                this.LogoffUser(username);
 
                 using (DirectoryEntry user = this.userDirectory.Children.Find(username, this.OBJECT_USER))
                 {

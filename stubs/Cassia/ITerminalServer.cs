@@ -28,6 +28,8 @@ namespace Melnozo.Win.Core.Cassia
     {
         bool IsOpen { get; }
 
+        void Open();
+
         void Close();
 
         IList<ITerminalServicesSession> GetSessions();

@@ -17,29 +17,43 @@ namespace Melnozo.Win.Core.Cassia
     {
         public ITerminalServer GetLocalServer()
         {
-            return new TerminalServer(Environment.MachineName);
+            return new TerminalServer(Environment.MachineName, true);
         }
 
         public ITerminalServer GetRemoteServer(string serverName)
         {
-            return new TerminalServer(serverName);
+            return new TerminalServer(serverName, false);
         }
     }
 
     internal sealed class TerminalServer : ITerminalServer
     {
         private readonly string name;
+        private readonly bool local;
+        private bool opened;
 
-        public TerminalServer(string name)
+        public TerminalServer(string name, bool local)
         {
             this.name = name;
+            this.local = local;
         }
 
-        public bool IsOpen { get; private set; }
+        /// <summary>
+        /// The local server is always open; a remote one only between Open and Close.
+        /// </summary>
+        public bool IsOpen
+        {
+            get { return this.local || this.opened; }
+        }
+
+        public void Open()
+        {
+            this.opened = true;
+        }
 
         public void Close()
         {
-            this.IsOpen = false;
+            this.opened = false;
         }
 
         public void Dispose()
@@ -48,11 +62,15 @@ namespace Melnozo.Win.Core.Cassia
         }
 
         /// <summary>
-        /// A server with no entry has no sessions.
+        /// A server with no entry has no sessions; a remote server that is not open fails.
         /// </summary>
         public IList<ITerminalServicesSession> GetSessions()
         {
-            this.IsOpen = true;
+            if (!this.IsOpen)
+            {
+                throw new InvalidOperationException("The connection to the remote server is not open.");
+            }
+
             return SessionsFile.Read()
                 .Where(t => string.Equals(t[0], this.name, StringComparison.OrdinalIgnoreCase))
                 .Select(t => (ITerminalServicesSession)new TerminalServicesSession(t))

@@ -234,10 +234,15 @@ namespace System.DirectoryServices
         }
 
         /// <summary>
-        /// An LDAP child is named by its RDN (CN=alice); a bare name means CN= it.
+        /// An LDAP child is named by its RDN (CN=alice); a bare name is not a valid one.
         /// </summary>
         public DirectoryEntry Find(string name, string schemaClassName)
         {
+            if (this.parent.Provider == DirectoryStore.Ldap && !name.Contains("="))
+            {
+                throw new COMException("An invalid dn syntax has been specified.", unchecked((int)0x80072032));
+            }
+
             string key = this.ChildKey(name);
             StoredObject found = DirectoryStore.Load(this.parent.Provider, this.parent.Container)
                 .FirstOrDefault(t => DirectoryStore.Same(t.Key, key) && (schemaClassName == null || DirectoryStore.Same(t.SchemaClassName, schemaClassName)));

@@ -36,7 +36,7 @@ namespace System.DirectoryServices
                 if (found == null)
                 {
                     string schemaName = (this.winNT ? WinNTSchema : LdapSchema).FirstOrDefault(t => DirectoryStore.Same(t, propertyName));
-                    found = new PropertyValueCollection(schemaName ?? propertyName, this.winNT);
+                    found = new PropertyValueCollection(schemaName ?? propertyName);
                     this.values.Add(found);
                 }
 
@@ -54,25 +54,31 @@ namespace System.DirectoryServices
             return this.values.Any(t => DirectoryStore.Same(t.PropertyName, propertyName) && t.Count > 0);
         }
 
+        /// <summary>
+        /// A WinNT property holds one value, so one with more fails the commit.
+        /// </summary>
         internal List<KeyValuePair<string, string>> ToStored()
         {
+            if (this.winNT && this.values.Any(t => t.Count > 1))
+            {
+                throw new System.Runtime.InteropServices.COMException("The directory datatype cannot be converted to/from a native DS datatype.", unchecked((int)0x8000500C));
+            }
+
             return this.values.SelectMany(p => p.Cast<object>().Select(v => new KeyValuePair<string, string>(p.PropertyName, Convert.ToString(v, CultureInfo.InvariantCulture)))).ToList();
         }
     }
 
     /// <summary>
-    /// The values of one property. An enum is kept as its number, as COM passes it; a WinNT
-    /// property holds one value, so Add replaces it there.
+    /// The values of one property. An enum is kept as its number, as COM passes it; Add adds a
+    /// value beside those there.
     /// </summary>
     public class PropertyValueCollection : IEnumerable
     {
         private readonly List<object> values = new List<object>();
-        private readonly bool singleValued;
 
-        internal PropertyValueCollection(string propertyName, bool singleValued)
+        internal PropertyValueCollection(string propertyName)
         {
             this.PropertyName = propertyName;
-            this.singleValued = singleValued;
         }
 
         public string PropertyName { get; private set; }
@@ -107,11 +113,6 @@ namespace System.DirectoryServices
 
         public int Add(object value)
         {
-            if (this.singleValued)
-            {
-                this.values.Clear();
-            }
-
             this.values.Add(AsStored(value));
             return this.values.Count - 1;
         }

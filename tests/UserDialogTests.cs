@@ -88,6 +88,24 @@ namespace Melnozo.Win.Core.Tests
         }
 
         [Fact]
+        public void ADomainNameListsThatDomainsUsers()
+        {
+            using (var domain = new UserWrapper("corp.example", "administrator", "Admin1", "Staff"))
+            {
+                domain.AddUser("dave", "Secret4", string.Empty, "Dave Brown", "Domain Users", true, false);
+            }
+
+            using (var dialog = new Dialog { DomainName = "corp.example" })
+            {
+                dialog.Show();
+                Application.DoEvents();
+                Assert.Equal("corp.example", Get<TextBoxEx>(dialog, "txtServer").Text);
+                Assert.Equal(new[] { "dave" }, Names(Get<ListViewEx>(dialog, "lstvUser")));
+                Assert.Empty(dialog.Errors);
+            }
+        }
+
+        [Fact]
         public void PickingTwoUsersReturnsThem()
         {
             using (Dialog dialog = Open(null))

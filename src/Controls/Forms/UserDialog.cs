@@ -302,7 +302,9 @@ namespace Melnozo.Win.Core.Controls.Forms
             //Domain
             IList<Melnozo.Win.Core.Classes.UserWrapper.UserObject> adUsers = null;
 
-            using (UserWrapper userWrapper = new UserWrapper())
+            // The domain shown in txtServer is bound with the current user's credentials; no OU
+            // is needed, since nothing is created here.
+            using (UserWrapper userWrapper = new UserWrapper(this.txtServer.Text, null, null, null))
             {
                 if (userWrapper.ExistsGroup(group))
                 {

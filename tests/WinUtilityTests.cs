@@ -47,7 +47,10 @@ namespace Melnozo.Win.Core.Tests
             WinUtility.DeleteShortcut(shortcut);
             WinUtility.DeleteShortcut(shortcut);
             Assert.False(WinUtility.CheckShortcut(shortcut));
-            Assert.Throws<NullReferenceException>(() => WinUtility.LoadShortcut(shortcut));
+            Assert.Null(WinUtility.LoadShortcut(shortcut));
+            Assert.False(WinUtility.CheckShortcutDeep(shortcut, executable));
+            WinUtility.ChangeShortcut(shortcut, moved);
+            Assert.False(File.Exists(shortcut));
         }
 
         [Fact]
@@ -151,6 +154,19 @@ namespace Melnozo.Win.Core.Tests
             WinUtility.Write(file, "second");
             Assert.Equal("second", WinUtility.Read(file));
             Assert.IsType<FileIOException>(Record.Exception(() => WinUtility.Read(file + ".missing")));
+
+            // A plain file name is written in the current directory.
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = this.Folder;
+            try
+            {
+                WinUtility.Write("plain.txt", "plain");
+                Assert.Equal("plain", File.ReadAllText(Path.Combine(this.Folder, "plain.txt")));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
 
             WinUtility.EnsureDirectory(Path.Combine(this.Folder, "c", "d", "x.txt"));
             Assert.True(Directory.Exists(Path.Combine(this.Folder, "c", "d")));

@@ -75,9 +75,9 @@ namespace Melnozo.Win.Core.Tests
             Assert.Equal(2, XmlUtility.GetNodeList(doc.DocumentElement, "server", true).Count);
             Assert.Equal(new[] { "server", "group" }, new[] { XmlUtility.GetNodeList(children, "name", "a", true)[0].Name, XmlUtility.GetNodeList(children, "name", "a", true)[1].Name });
             Assert.Equal(3, XmlUtility.GetNodeList(children, "name", true).Count);
-            // No match gives null, or throws when asked to.
-            Assert.Null(XmlUtility.GetNodeList(children, "missing", false));
-            Assert.Throws<XmlException>(() => XmlUtility.GetNodeList(children, "name", "c", true));
+            // No match gives an empty list.
+            Assert.Empty(XmlUtility.GetNodeList(children, "missing", true));
+            Assert.Empty(XmlUtility.GetNodeList(children, "name", "c", true));
 
             Assert.Equal(new[] { 2L, 1L, 3L, 2L, 0L }, new[]
             {
@@ -91,7 +91,7 @@ namespace Melnozo.Win.Core.Tests
 
             Assert.Equal("1", XmlUtility.GetAttribute(first, "port", true).Value);
             Assert.Null(XmlUtility.GetAttribute(first.FirstChild.FirstChild, "port", false));
-            Assert.Throws<NullReferenceException>(() => XmlUtility.GetAttribute(first.FirstChild.FirstChild, "port", true));
+            Assert.Null(XmlUtility.GetAttribute(first.FirstChild.FirstChild, "port", true));
             Assert.Equal(string.Empty, XmlUtility.GetAttributeValue(first, "missing", false));
             Assert.Throws<NullReferenceException>(() => XmlUtility.GetAttributeValue(first, "missing", true));
         }
@@ -109,6 +109,9 @@ namespace Melnozo.Win.Core.Tests
 
             Assert.Equal("<a>x &amp; y</a>", XmlUtility.EscapeXml("<a>x & y</a>", true));
             Assert.Equal("<a>1 &lt; 2</a>", XmlUtility.EscapeXml("<a>1 < 2</a>", true, true));
+            Assert.Equal("<a>\n  <b>x &amp; y</b>\n</a>", XmlUtility.EscapeXml("<a>\n    <b>x & y</b>\n</a>", true, true).Replace("\r\n", "\n"));
+            // Text that no escape mends comes back formatted, its text kept.
+            Assert.Equal("<a>x<b/>\n<c>", XmlUtility.EscapeXml("<a>x<b/> <c>", true, false).Replace("\r\n", "\n"));
             // A '&' that opens a line, and the line breaks around the mended line, are kept.
             Assert.Equal("<a>\n&amp;b</a>", XmlUtility.EscapeXml("<a>\n&b</a>", true));
             Assert.Equal("<a>one\ntwo &amp; three\nfour &amp; five\nsix</a>", XmlUtility.EscapeXml("<a>one\ntwo & three\nfour & five\nsix</a>", true));

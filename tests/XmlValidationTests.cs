@@ -52,6 +52,7 @@ namespace Melnozo.Win.Core.Tests
             var validation = new XmlValidation();
             Assert.True(validation.ValidateXmlAgainstDtd("<?xml version=\"1.0\"?>\n<servers><server name=\"a\"/></servers>", Dtd, true));
             Assert.Equal(string.Empty, validation.ValidationMessage);
+            Assert.True(validation.ValidateXmlAgainstDtd("<!DOCTYPE servers [<!ELEMENT servers ANY>]>\n<servers><server name=\"a\"/></servers>", Dtd, true));
 
             Assert.False(validation.ValidateXmlAgainstDtd("<servers><server/><group/></servers>", Dtd, true));
             Assert.Contains("name", validation.ValidationMessage);

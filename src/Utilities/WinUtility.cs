@@ -528,10 +528,11 @@ namespace Melnozo.Win.Core.Utilities {
         /// <param name="file">The file.</param>
         public static void EnsureDirectory(string file) {
             // Creates the folder that will hold the file, not a folder named after the file;
-            // CreateDirectory also builds any missing parents.
+            // CreateDirectory also builds any missing parents. A plain file name has no folder
+            // part and lives in the current directory, which exists.
             var path = Path.GetDirectoryName(file);
 
-            if (!Directory.Exists(path)) {
+            if (!string.IsNullOrEmpty(path) && !Directory.Exists(path)) {
                 Directory.CreateDirectory(path);
             }
         }
@@ -1005,11 +1006,10 @@ namespace Melnozo.Win.Core.Utilities {
             var dir = shell.NameSpace(Path.GetDirectoryName(shortcutFile));
             var fileName = Path.GetFileName(shortcutFile);
 
-            // Item returns null when the file name is not in the folder, so GetLink would then
-            // throw rather than return null; the null checks in the callers only guard against
-            // GetLink itself yielding null.
+            // Item returns null when the file name is not in the folder, and so does this method,
+            // which the callers' null checks expect.
             FolderItem folderItem = dir.Items().Item(fileName);
-            return (ShellLinkObject)folderItem.GetLink;
+            return folderItem == null ? null : (ShellLinkObject)folderItem.GetLink;
         }
 
         /// <summary>

@@ -671,15 +671,8 @@ namespace Melnozo.Win.Core.Utilities
                     }
                 }
 
-                var xml = builder.ToString();
-
-                if (!string.IsNullOrEmpty(xml))
-                {
-                    // With no matches xml stays empty, GetDocument gives null, and the GetNode
-                    // call below throws; with throwOnError false the result is then null rather
-                    // than an empty list.
-                    xml = "<XmlDocumentRoot>" + xml + "</XmlDocumentRoot>";
-                }
+                // With no matches the root stays empty, so the result is an empty list.
+                var xml = "<XmlDocumentRoot>" + builder.ToString() + "</XmlDocumentRoot>";
 
                 // The synthetic root name is searched by tag name, so an input element that is
                 // itself named XmlDocumentRoot would be matched in its place.
@@ -727,14 +720,8 @@ namespace Melnozo.Win.Core.Utilities
                     }
                 }
 
-                var xml = builder.ToString();
-
-                if (!string.IsNullOrEmpty(xml))
-                {
-                    // Same empty-match behaviour as the attribute-only overload: no matches give
-                    // null or an exception, never an empty list.
-                    xml = "<XmlDocumentRoot>" + xml + "</XmlDocumentRoot>";
-                }
+                // Same empty-match behaviour as the attribute-only overload: an empty list.
+                var xml = "<XmlDocumentRoot>" + builder.ToString() + "</XmlDocumentRoot>";
 
                 newNodeList = GetNode(GetDocument(xml, throwOnError), "XmlDocumentRoot", throwOnError).ChildNodes;
             }
@@ -968,9 +955,9 @@ namespace Melnozo.Win.Core.Utilities
                     return attribute;
                 }
 
-                // Attributes is null for nodes other than elements, e.g. text nodes, which throws
-                // here.
-                attribute = node.Attributes[attributeName];
+                // Attributes is null for nodes other than elements, e.g. text or comment nodes,
+                // which have no attribute to give.
+                attribute = node.Attributes == null ? null : node.Attributes[attributeName];
             }
             catch
             {
@@ -1129,17 +1116,17 @@ namespace Melnozo.Win.Core.Utilities
         {
             try
             {
-                // oPos is fixed at the last '>' of the original string, while strPos steps from
-                // '>' to '>' through a string that the loop body keeps changing.
-                for (int oPos = xml.LastIndexOf(">"), strPos = xml.IndexOf(">") + 1; strPos < oPos; strPos = xml.IndexOf(">", strPos) + 1)
+                // strPos steps from '>' to '>' up to the last '>' of the string as the loop body
+                // leaves it.
+                for (int strPos = xml.IndexOf(">") + 1; strPos < xml.LastIndexOf(">"); strPos = xml.IndexOf(">", strPos) + 1)
                 {
                     // "<"の場所を＋１
                     var tmpPos = xml.IndexOf("<", strPos) + 1;
 
-                    // Text between a tag and an opening tag is removed and replaced by a line
-                    // break; text before a closing tag is kept. Example: "<a>x<b/></a>" becomes
-                    // "<a>\r\n<b/></a>", so the "x" is lost.
-                    if (xml.Substring(tmpPos, 1) != "/")
+                    // Whitespace between a tag and an opening tag is replaced by a line break;
+                    // other text is kept. Example: here "<a> <b/>x<c/></a>" becomes
+                    // "<a>\r\n<b/>x<c/></a>".
+                    if (xml.Substring(tmpPos, 1) != "/" && string.IsNullOrWhiteSpace(xml.Substring(strPos, tmpPos - strPos - 1)))
                     {
                         xml = xml.Remove(strPos, tmpPos - strPos - 1);
                         xml = xml.Insert(strPos, "\r\n");
@@ -1246,13 +1233,14 @@ namespace Melnozo.Win.Core.Utilities
                 }
 
                 // If neither character is found, position is -1 and Substring throws; with
-                // throwOnError false the method then returns only the lines read so far.
+                // throwOnError false the method then returns null, as the text cannot be mended.
                 lineFromNode = lineFromNode.Substring(0, position) + attributeToEscape + lineFromNode.Substring(position + 1);
 
                 modifiedXml = modifiedXml + lineFromNode + "\n" + reader.ReadToEnd();
             }
             catch
             {
+                modifiedXml = null;
                 if (throwOnError)
                 {
                     throw;
@@ -1288,8 +1276,10 @@ namespace Melnozo.Win.Core.Utilities
             catch (XmlException e)
             {
                 // Escapes one character on the reported line and then retries the whole parse,
-                // once per fault, until the text loads; each retry adds a recursion level.
-                doc = EscapeSpecialChars(EscapeSpecialChars(xml, e.LineNumber, throwOnError), throwOnError);
+                // once per fault, until the text loads; each retry adds a recursion level. Text
+                // that no escape mends gives null.
+                var escapedXml = EscapeSpecialChars(xml, e.LineNumber, throwOnError);
+                doc = escapedXml == null ? null : EscapeSpecialChars(escapedXml, throwOnError);
             }
 
             return doc;
@@ -1328,9 +1318,8 @@ namespace Melnozo.Win.Core.Utilities
                     return tmpXml;
                 }
 
-                // Success returns the document's compact InnerXml, so formatting done above does
-                // not appear in it.
-                tmpXml = doc.InnerXml;
+                // Success returns the document's InnerXml, indented when format is set.
+                tmpXml = format ? FormatXml(doc.InnerXml, throwOnError) : doc.InnerXml;
             }
             catch
             {
@@ -1726,12 +1715,11 @@ namespace Melnozo.Win.Core.Utilities
 
                 writer.Write(xml);
 
-                // Set before Close, so true can come back although flushing on Close threw with
-                // throwOnError false.
-                result = true;
-
                 writer.Close();
                 writer.Dispose();
+
+                // Set after Close, so a failed flush on Close leaves it false.
+                result = true;
             }
             catch
             {

@@ -206,11 +206,10 @@ namespace Melnozo.Win.Core.Utilities
                 settings.ValidationEventHandler += new ValidationEventHandler(ValidationHandler);
 
                 // The DTD text becomes the internal subset of a document type named after xml's
-                // root element, put in place of xml's declaration, so the reader validates xml
-                // against it.
-                var root = XmlUtility.GetDocument(xml, throwOnError).DocumentElement.Name;
-                var body = xml.TrimStart().StartsWith("<?xml") ? xml.Substring(xml.IndexOf("?>") + 2) : xml;
-                var reader = XmlReader.Create(XmlUtility.GetStringReader("<!DOCTYPE " + root + " [" + dtd + "]>" + body, throwOnError), settings);
+                // root element, put in place of xml's declaration and document type, so the
+                // reader validates xml's root element against it.
+                var root = XmlUtility.GetDocument(xml, throwOnError).DocumentElement;
+                var reader = XmlReader.Create(XmlUtility.GetStringReader("<!DOCTYPE " + root.Name + " [" + dtd + "]>" + root.OuterXml, throwOnError), settings);
 
                 flag = true;
 

@@ -84,7 +84,7 @@ namespace Melnozo.Win.Core.Services
 
                 clientChannel.Close();
             }
-            catch (FaultException fex)
+            catch (FaultException)
             {
                 if (clientChannel != null)
                 {
@@ -92,33 +92,33 @@ namespace Melnozo.Win.Core.Services
                     // again.
                     clientChannel.Abort();
                 }
-                // "throw fex" resets the stack trace to this line; every catch block here does the
-                // same.
-                throw fex;
+                // A bare throw keeps the stack trace of where the error arose; every catch block
+                // here does the same.
+                throw;
             }
-            catch (CommunicationException cex)
+            catch (CommunicationException)
             {
                 if (clientChannel != null)
                 {
                     clientChannel.Abort();
                 }
-                throw cex;
+                throw;
             }
-            catch (TimeoutException tex)
+            catch (TimeoutException)
             {
                 if (clientChannel != null)
                 {
                     clientChannel.Abort();
                 }
-                throw tex;
+                throw;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (clientChannel != null)
                 {
                     clientChannel.Abort();
                 }
-                throw ex;
+                throw;
             }
             finally
             {
@@ -130,9 +130,16 @@ namespace Melnozo.Win.Core.Services
                 }
                 if (clientFactory != null)
                 {
-                    // Close on the factory can itself throw, e.g. once it has faulted, and that
-                    // would replace any exception already on its way out.
-                    clientFactory.Close();
+                    // Close on the factory can itself throw, e.g. once it has faulted; the factory
+                    // is then aborted, so that failure does not replace the call's own outcome.
+                    try
+                    {
+                        clientFactory.Close();
+                    }
+                    catch
+                    {
+                        clientFactory.Abort();
+                    }
                 }
             }
         }

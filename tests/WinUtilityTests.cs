@@ -49,6 +49,7 @@ namespace Melnozo.Win.Core.Tests
             Assert.False(WinUtility.CheckShortcut(shortcut));
             Assert.Null(WinUtility.LoadShortcut(shortcut));
             Assert.False(WinUtility.CheckShortcutDeep(shortcut, executable));
+            Assert.False(WinUtility.CheckShortcutDeep(Path.Combine(this.Folder, "gone", "Client.lnk"), executable));
             WinUtility.ChangeShortcut(shortcut, moved);
             Assert.False(File.Exists(shortcut));
         }

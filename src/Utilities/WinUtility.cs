@@ -1001,14 +1001,14 @@ namespace Melnozo.Win.Core.Utilities {
         /// <returns></returns>
         public static ShellLinkObject LoadShortcut(string shortcutFile) {
             var shell = new Shell32.Shell();
-            // NameSpace needs an existing folder; a shortcut path with no directory part gives a
-            // null or empty folder name here and the next call fails.
+            // NameSpace gives null for a folder that does not exist, such as the null or empty
+            // folder name of a shortcut path with no directory part.
             var dir = shell.NameSpace(Path.GetDirectoryName(shortcutFile));
             var fileName = Path.GetFileName(shortcutFile);
 
-            // Item returns null when the file name is not in the folder, and so does this method,
-            // which the callers' null checks expect.
-            FolderItem folderItem = dir.Items().Item(fileName);
+            // Item returns null when the file name is not in the folder, and then so does this
+            // method, as it does for a missing folder; the callers' null checks expect that.
+            FolderItem folderItem = dir == null ? null : dir.Items().Item(fileName);
             return folderItem == null ? null : (ShellLinkObject)folderItem.GetLink;
         }
 

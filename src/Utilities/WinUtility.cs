@@ -1,7 +1,6 @@
 namespace Melnozo.Win.Core.Utilities {
     using System.Linq.Expressions;
     using System.IO;
-    using System.Linq.Expressions;
     using System.Security.Principal;
     using Microsoft.Win32;
     using Shell32;
@@ -13,9 +12,6 @@ namespace Melnozo.Win.Core.Utilities {
     using System.Runtime.Serialization.Formatters.Binary;
     using System.Windows.Forms;
     using System;
-    using System.IO;
-    using System.Linq.Expressions;
-    using System.Security.Principal;
     using System.Text;
 
     #pragma warning disable 1591

@@ -227,7 +227,7 @@ namespace Melnozo.Win.Core.Utilities {
         public static T ParseEnum<T>(string member) {
             // Matching ignores case, so "red" parses to Red; an unknown name throws
             // ArgumentException.
-            return (T)Enum.Parse(typeof(T), member.ToString(), true);
+            return (T)Enum.Parse(typeof(T), member, true);
         }
 
         /// <summary>
@@ -413,17 +413,8 @@ namespace Melnozo.Win.Core.Utilities {
         /// <param name="rootKey">The root key.</param>
         /// <param name="subKey">The sub key.</param>
         public static void DeleteRegistry(RegistryKey rootKey, string subKey) {
-            RegistryKey registry = null;
-
-            try {
-                // DeleteSubKey throws if the key has subkeys, and also if the key is missing.
-                rootKey.DeleteSubKey(subKey);
-            }
-            finally {
-                if (registry != null) {
-                    registry.Dispose();
-                }
-            }
+            // DeleteSubKey throws if the key has subkeys, and also if the key is missing.
+            rootKey.DeleteSubKey(subKey);
         }
 
         /// <summary>
@@ -971,7 +962,7 @@ namespace Melnozo.Win.Core.Utilities {
             if (shortcut == null)
                 return false;
 
-            return CheckShortcutDeep((object)shortcut, executableFile);
+            return CheckShortcutDeep(shortcut, executableFile);
         }
 
         /// <summary>
@@ -1057,7 +1048,7 @@ namespace Melnozo.Win.Core.Utilities {
             if (shortcut == null)
                 return;
 
-            ChangeShortcut((object)shortcut, newTarget);
+            ChangeShortcut(shortcut, newTarget);
         }
 
         /// <summary>
@@ -1068,7 +1059,7 @@ namespace Melnozo.Win.Core.Utilities {
         public static void ChangeShortcut(object shortcut, string newTarget) {
             // The object must be a ShellLinkObject loaded from a shell folder item; any other
             // object fails this cast with an InvalidCastException.
-            var link = (IShellLinkDual2)(ShellLinkObject)shortcut;
+            var link = (ShellLinkObject)shortcut;
             link.Path = newTarget;
             // Type.Missing makes the link save back to the file it was loaded from.
             link.Save(Type.Missing);

@@ -141,9 +141,7 @@ namespace Melnozo.Win.Core.Classes
         #region Enumeration
 
         /// <summary>
-        /// Bit values of the account flags. The literals 2, 64, 512 and 65536 in the add and edit
-        /// methods are UF_ACCOUNT_DISABLE, UF_PASSWD_CANT_CHANGE, UF_NORMAL_ACCOUNT and
-        /// UF_PASSWD_NEVER_EXPIRES.
+        /// Bit values of the account flags.
         /// </summary>
         public enum AccountOptions
         {
@@ -180,12 +178,12 @@ namespace Melnozo.Win.Core.Classes
         /// Token from the last LogonUser, or zero when none is held. LoadUserProfile needs it, and
         /// LogoffUser closes it and resets it to zero.
         /// </summary>
-        private IntPtr hToken = new IntPtr(0);
+        private IntPtr hToken = IntPtr.Zero;
 
         /// <summary>
         /// Profile handle from LoadUserProfile, or zero when no profile is loaded.
         /// </summary>
-        private IntPtr hProfile = new IntPtr(0);
+        private IntPtr hProfile = IntPtr.Zero;
 
         private bool disposed = false;
         private DirectoryEntry userDirectory;
@@ -1398,10 +1396,9 @@ namespace Melnozo.Win.Core.Classes
                     string attributeName = GetUserFlagsAttribute(user.Properties);
                     int bitFlags = GetUserFlagsValue(user.Properties, attributeName);
 
-                    // (UF_NORMAL_ACCOUNT = 512 + UF_PASSWD_NEVER_EXPIRES = 65536)
-                    bitFlags |= 512 | 65536;
+                    bitFlags |= (int)(AccountOptions.UF_NORMAL_ACCOUNT | AccountOptions.UF_PASSWD_NEVER_EXPIRES);
 
-                    // 512 | 65536 is 0x10200. OR keeps every bit already set, so a stored 546
+                    // The two bits are 0x10200. OR keeps every bit already set, so a stored 546
                     // (0x222) becomes 66082 (0x10222).
                     SetDomainProperty(user, attributeName, bitFlags);
 
@@ -1542,10 +1539,10 @@ namespace Melnozo.Win.Core.Classes
                     if (canNotChangePassword)
                     {
                         this.SetDomainUserCanNotChangePassword(user, canNotChangePassword);
-                        // Only the 65536 bit is added to the flags here. The can-not-change state
-                        // itself lives in the access rules written by the call above, and clearing
-                        // canNotChangePassword leaves the 65536 bit set.
-                        bitFlags |= 65536;
+                        // Only the never-expires bit is added to the flags here. The can-not-change
+                        // state itself lives in the access rules written by the call above, and
+                        // clearing canNotChangePassword leaves that bit set.
+                        bitFlags |= (int)AccountOptions.UF_PASSWD_NEVER_EXPIRES;
                     }
                     else
                     {
@@ -2165,19 +2162,16 @@ namespace Melnozo.Win.Core.Classes
                     // mask is 512 | 64 | 65536 = 66112; otherwise it is 512 | 65536 = 66048.
                     if (canNotChangePassword)
                     {
-                        // (UF_NORMAL_ACCOUNT = 512 + UF_PASSWD_CANT_CHANGE = 64 + UF_PASSWD_NEVER_EXPIRES = 65536)
-                        bitFlags |= 512 | 64 | 65536;
+                        bitFlags |= (int)(AccountOptions.UF_NORMAL_ACCOUNT | AccountOptions.UF_PASSWD_CANT_CHANGE | AccountOptions.UF_PASSWD_NEVER_EXPIRES);
                     }
                     else
                     {
-                        // (UF_NORMAL_ACCOUNT = 512 + UF_PASSWD_NEVER_EXPIRES = 65536)
-                        bitFlags |= 512 | 65536;
+                        bitFlags |= (int)(AccountOptions.UF_NORMAL_ACCOUNT | AccountOptions.UF_PASSWD_NEVER_EXPIRES);
                     }
 
-                    // (UF_ACCOUNT_DISABLE = 2)
                     if (!enabled)
                     {
-                        bitFlags |= 2;
+                        bitFlags |= (int)AccountOptions.UF_ACCOUNT_DISABLE;
                     }
 
                     user.Properties[attributeName].Value = bitFlags;
@@ -2305,14 +2299,14 @@ namespace Melnozo.Win.Core.Classes
                         // canNotChangePassword true becomes 513 + 2 + 64 + 65536 = 66115.
                         if (!GetUserFlag(user.Properties, AccountOptions.UF_ACCOUNT_DISABLE))
                         {
-                            bitFlags += 2;
+                            bitFlags += (int)AccountOptions.UF_ACCOUNT_DISABLE;
                         }
                     }
                     else
                     {
                         if (GetUserFlag(user.Properties, AccountOptions.UF_ACCOUNT_DISABLE))
                         {
-                            bitFlags -= 2;
+                            bitFlags -= (int)AccountOptions.UF_ACCOUNT_DISABLE;
                         }
                     }
 
@@ -2321,20 +2315,20 @@ namespace Melnozo.Win.Core.Classes
                     {
                         if (!GetUserFlag(user.Properties, AccountOptions.UF_PASSWD_CANT_CHANGE))
                         {
-                            bitFlags += 64;
+                            bitFlags += (int)AccountOptions.UF_PASSWD_CANT_CHANGE;
                         }
                         if (!GetUserFlag(user.Properties, AccountOptions.UF_PASSWD_NEVER_EXPIRES))
                         {
-                            bitFlags += 65536;
+                            bitFlags += (int)AccountOptions.UF_PASSWD_NEVER_EXPIRES;
                         }
                     }
                     else
                     {
-                        // Clearing canNotChangePassword removes only the 64 bit; the 65536
+                        // Clearing canNotChangePassword removes only the can't-change bit; the
                         // never-expires bit stays as it was.
                         if (GetUserFlag(user.Properties, AccountOptions.UF_PASSWD_CANT_CHANGE))
                         {
-                            bitFlags -= 64;
+                            bitFlags -= (int)AccountOptions.UF_PASSWD_CANT_CHANGE;
                         }
                     }
 

@@ -56,13 +56,13 @@ namespace Melnozo.Win.Core.Classes
 
         readonly string ATTRIBUTE_CAN_NOT_CHANGE_PASSWORD = "CanNotChangePassword";
 
-        readonly string ATTRIBUTE_USER_FLAGS1 = "userFlags";
+        readonly string ATTRIBUTE_USER_FLAGS = "userFlags";
 
-        readonly string ATTRIBUTE_USER_FLAGS2 = "UserFlags";
+        readonly string ATTRIBUTE_USER_FLAGS_PASCAL_CASE = "UserFlags";
 
-        readonly string ATTRIBUTE_USER_FLAGS3 = "userAccountControl";
+        readonly string ATTRIBUTE_USER_ACCOUNT_CONTROL = "userAccountControl";
 
-        readonly string ATTRIBUTE_USER_FLAGS4 = "UserAccountControl";
+        readonly string ATTRIBUTE_USER_ACCOUNT_CONTROL_PASCAL_CASE = "UserAccountControl";
 
         readonly string ATTRIBUTE_CHILD_NAME = "cn";
 
@@ -79,8 +79,8 @@ namespace Melnozo.Win.Core.Classes
         readonly string ATTRIBUTE_DOMAIN_DESCRIPTION = "description";
 
         /// <summary>
-        /// Same name as ATTRIBUTE_USER_FLAGS4. It serves as the write target for AccountStatus and
-        /// as the key for the computed active state in domain loads.
+        /// Same name as ATTRIBUTE_USER_ACCOUNT_CONTROL_PASCAL_CASE. It serves as the write target for
+        /// AccountStatus and as the key for the computed active state in domain loads.
         /// </summary>
         readonly string ATTRIBUTE_IS_ACTIVE = "UserAccountControl";
 
@@ -405,21 +405,21 @@ namespace Melnozo.Win.Core.Classes
         {
             string attributeName = string.Empty;
 
-            if (properties.Contains(this.ATTRIBUTE_USER_FLAGS1))
+            if (properties.Contains(this.ATTRIBUTE_USER_FLAGS))
             {
-                attributeName = this.ATTRIBUTE_USER_FLAGS1;
+                attributeName = this.ATTRIBUTE_USER_FLAGS;
             }
-            else if (properties.Contains(this.ATTRIBUTE_USER_FLAGS2))
+            else if (properties.Contains(this.ATTRIBUTE_USER_FLAGS_PASCAL_CASE))
             {
-                attributeName = this.ATTRIBUTE_USER_FLAGS2;
+                attributeName = this.ATTRIBUTE_USER_FLAGS_PASCAL_CASE;
             }
-            else if (properties.Contains(this.ATTRIBUTE_USER_FLAGS3))
+            else if (properties.Contains(this.ATTRIBUTE_USER_ACCOUNT_CONTROL))
             {
-                attributeName = this.ATTRIBUTE_USER_FLAGS3;
+                attributeName = this.ATTRIBUTE_USER_ACCOUNT_CONTROL;
             }
-            else if (properties.Contains(this.ATTRIBUTE_USER_FLAGS4))
+            else if (properties.Contains(this.ATTRIBUTE_USER_ACCOUNT_CONTROL_PASCAL_CASE))
             {
-                attributeName = this.ATTRIBUTE_USER_FLAGS4;
+                attributeName = this.ATTRIBUTE_USER_ACCOUNT_CONTROL_PASCAL_CASE;
             }
 
             if (string.IsNullOrWhiteSpace(attributeName))
@@ -522,12 +522,10 @@ namespace Melnozo.Win.Core.Classes
         private bool GetDomainUserCanNotChangePassword(DirectoryEntry deUser)
         {
             ActiveDirectorySecurity sec = deUser.ObjectSecurity;
-            SecurityIdentifier worldSidAllow = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            SecurityIdentifier selfSidAllow = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
-            ActiveDirectoryAccessRule allowAccessRuleWorld = new ActiveDirectoryAccessRule(worldSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Allow, canNotChangePasswordGuid);
-            ActiveDirectoryAccessRule denyAccessRuleWorld = new ActiveDirectoryAccessRule(worldSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
-            ActiveDirectoryAccessRule allowAccessRuleSelf = new ActiveDirectoryAccessRule(selfSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Allow, canNotChangePasswordGuid);
-            ActiveDirectoryAccessRule denyAccessRuleSelf = new ActiveDirectoryAccessRule(selfSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
+            SecurityIdentifier worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            SecurityIdentifier selfSid = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
+            ActiveDirectoryAccessRule denyAccessRuleWorld = new ActiveDirectoryAccessRule(worldSid, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
+            ActiveDirectoryAccessRule denyAccessRuleSelf = new ActiveDirectoryAccessRule(selfSid, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
             // Only explicit rules are read, and their identities come back as SIDs, the form the
             // rules above are compared in.
             AuthorizationRuleCollection ac = sec.GetAccessRules(true, false, typeof(SecurityIdentifier));
@@ -560,12 +558,12 @@ namespace Melnozo.Win.Core.Classes
         private void SetDomainUserCanNotChangePassword(DirectoryEntry deUser, bool flag)
         {
             ActiveDirectorySecurity sec = deUser.ObjectSecurity;
-            SecurityIdentifier worldSidAllow = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            SecurityIdentifier selfSidAllow = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
-            ActiveDirectoryAccessRule allowAccessRuleWorld = new ActiveDirectoryAccessRule(worldSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Allow, canNotChangePasswordGuid);
-            ActiveDirectoryAccessRule denyAccessRuleWorld = new ActiveDirectoryAccessRule(worldSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
-            ActiveDirectoryAccessRule allowAccessRuleSelf = new ActiveDirectoryAccessRule(selfSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Allow, canNotChangePasswordGuid);
-            ActiveDirectoryAccessRule denyAccessRuleSelf = new ActiveDirectoryAccessRule(selfSidAllow, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
+            SecurityIdentifier worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            SecurityIdentifier selfSid = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
+            ActiveDirectoryAccessRule allowAccessRuleWorld = new ActiveDirectoryAccessRule(worldSid, ActiveDirectoryRights.ExtendedRight, AccessControlType.Allow, canNotChangePasswordGuid);
+            ActiveDirectoryAccessRule denyAccessRuleWorld = new ActiveDirectoryAccessRule(worldSid, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
+            ActiveDirectoryAccessRule allowAccessRuleSelf = new ActiveDirectoryAccessRule(selfSid, ActiveDirectoryRights.ExtendedRight, AccessControlType.Allow, canNotChangePasswordGuid);
+            ActiveDirectoryAccessRule denyAccessRuleSelf = new ActiveDirectoryAccessRule(selfSid, ActiveDirectoryRights.ExtendedRight, AccessControlType.Deny, canNotChangePasswordGuid);
 
             if (flag)
             {
@@ -651,7 +649,7 @@ namespace Melnozo.Win.Core.Classes
                     }
                     if (!isMember)
                     {
-                        groupEntry.Invoke(ACTION_ADD, new object[] { deUser.Path.ToString() });
+                        groupEntry.Invoke(ACTION_ADD, new object[] { deUser.Path });
                         groupEntry.CommitChanges();
                     }
                 }
@@ -686,7 +684,7 @@ namespace Melnozo.Win.Core.Classes
                     }
                     if (!isMember)
                     {
-                        groupEntry.Invoke(ACTION_ADD, new object[] { deUser.Path.ToString() });
+                        groupEntry.Invoke(ACTION_ADD, new object[] { deUser.Path });
                         groupEntry.CommitChanges();
                     }
                 }
@@ -700,7 +698,7 @@ namespace Melnozo.Win.Core.Classes
         /// </summary>
         private bool IsValidUserGroup(string group)
         {
-            bool isFiltered = true;
+            bool isValid = true;
 
             string groupName = group.ToUpper();
 
@@ -719,14 +717,14 @@ namespace Melnozo.Win.Core.Classes
                 groupName.Equals("REPLICATOR")
                )
             {
-                isFiltered = false;
+                isValid = false;
             }
             else
             {
-                isFiltered = true;
+                isValid = true;
             }
 
-            return isFiltered;
+            return isValid;
         }
 
         /// <summary>
@@ -1326,8 +1324,8 @@ namespace Melnozo.Win.Core.Classes
 
                 // Active means the disable bit is clear. The domain load takes can-not-change from
                 // the access rules; the workgroup load uses the 64 bit instead.
-                bool disableFlag = !this.GetUserFlag(user.Properties, AccountOptions.UF_ACCOUNT_DISABLE);
-                props.Add(ATTRIBUTE_IS_ACTIVE, disableFlag.ToString());
+                bool enabled = !this.GetUserFlag(user.Properties, AccountOptions.UF_ACCOUNT_DISABLE);
+                props.Add(ATTRIBUTE_IS_ACTIVE, enabled.ToString());
 
                 bool canNotChangePassword = this.GetDomainUserCanNotChangePassword(user);
                 props.Add(ATTRIBUTE_CAN_NOT_CHANGE_PASSWORD, canNotChangePassword.ToString());
@@ -2559,10 +2557,9 @@ namespace Melnozo.Win.Core.Classes
             }
 
             CloseHandle(userToken);
-            userToken = tokenDuplicate;
 
             // The token is held until LogoffUser closes it and resets hToken to zero.
-            hToken = userToken;
+            hToken = tokenDuplicate;
         }
 
         /// <summary>

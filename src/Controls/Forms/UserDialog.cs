@@ -58,7 +58,7 @@ namespace Melnozo.Win.Core.Controls.Forms
         /// </summary>
         public string InternalWorkgroupName
         {
-            get { return System.Environment.MachineName; }
+            get { return Environment.MachineName; }
         }
 
         public string InternalDomainName
@@ -263,7 +263,7 @@ namespace Melnozo.Win.Core.Controls.Forms
             this.cmbUser.Items.Clear();
 
             //Workgroup
-            IList<Melnozo.Win.Core.Classes.UserWrapper.UserObject> adUsers = null;
+            IList<UserObject> adUsers = null;
 
             // The wrapper is disposed right after listing. A group it does not know leaves adUsers
             // null, and the list then stays empty.
@@ -281,7 +281,7 @@ namespace Melnozo.Win.Core.Controls.Forms
                 adUsers = new List<UserObject>();
             }
 
-            foreach (Melnozo.Win.Core.Classes.UserWrapper.UserObject adUser in adUsers)
+            foreach (UserObject adUser in adUsers)
             {
                 ListViewItem item = this.lstvUser.Items.Add(adUser.Name,adUser.Name, 0);
                 item.SubItems.Add(adUser.FullName);
@@ -300,7 +300,7 @@ namespace Melnozo.Win.Core.Controls.Forms
             this.cmbUser.Items.Clear();
 
             //Domain
-            IList<Melnozo.Win.Core.Classes.UserWrapper.UserObject> adUsers = null;
+            IList<UserObject> adUsers = null;
 
             // The domain shown in txtServer is bound with the current user's credentials; no OU
             // is needed, since nothing is created here.
@@ -317,7 +317,7 @@ namespace Melnozo.Win.Core.Controls.Forms
                 adUsers = new List<UserObject>();
             }
 
-            foreach (Melnozo.Win.Core.Classes.UserWrapper.UserObject adUser in adUsers)
+            foreach (UserObject adUser in adUsers)
             {
                 ListViewItem item = this.lstvUser.Items.Add(adUser.Name, adUser.Name, 0);
                 item.SubItems.Add(adUser.FullName);

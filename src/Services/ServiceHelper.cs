@@ -41,9 +41,7 @@ namespace Melnozo.Win.Core.Services
 
         private static ChannelFactory<TChannel> CreateChannelFactory<TChannel>(Binding binding, string serviceUrl)
         {
-            ChannelFactory<TChannel> clientFactory = null;
-
-            clientFactory = new ChannelFactory<TChannel>(binding, serviceUrl);
+            var clientFactory = new ChannelFactory<TChannel>(binding, serviceUrl);
 
             foreach (OperationDescription op in clientFactory.Endpoint.Contract.Operations)
             {

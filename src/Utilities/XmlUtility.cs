@@ -1784,7 +1784,7 @@ namespace Melnozo.Win.Core.Utilities
 
                 // Rewinds so the read starts at the start; the writer has already flushed its
                 // output into memoryStream through Serialize.
-                memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
+                memoryStream.Seek(0, SeekOrigin.Begin);
 
                 xml = ReadMemoryStream(memoryStream, throwOnError);
 
@@ -1824,7 +1824,7 @@ namespace Melnozo.Win.Core.Utilities
 
                 // The stream from GetMemoryStream already starts at 0; this Seek only guards that
                 // rule.
-                memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
+                memoryStream.Seek(0, SeekOrigin.Begin);
 
                 obj = (T)serializer.Deserialize(memoryStream);
 

@@ -15,7 +15,7 @@ namespace Melnozo.Win.Core.Utilities
         /// </summary>
         private string message;
         private bool warnings;
-        private bool flag;
+        private bool isValid;
 
         /// <summary>
         /// コンストラクタ
@@ -28,7 +28,7 @@ namespace Melnozo.Win.Core.Utilities
 
         private void Reset()
         {
-            flag = false;
+            isValid = false;
             message = "";
         }
 
@@ -40,12 +40,12 @@ namespace Melnozo.Win.Core.Utilities
         {
             if (e.Severity == XmlSeverityType.Error)
             {
-                flag = false;
+                isValid = false;
                 message = message + "ERROR: " + e.Message + Environment.NewLine;
             }
             else if (ValidateWarnings && e.Severity == XmlSeverityType.Warning)
             {
-                flag = false;
+                isValid = false;
                 message = message + "WARNING: " + e.Message + Environment.NewLine;
             }
         }
@@ -82,7 +82,7 @@ namespace Melnozo.Win.Core.Utilities
                 var doc = new XmlDocument();
                 doc.XmlResolver = null;
                 // Set before loading, so only a parse failure below turns it false.
-                flag = true;
+                isValid = true;
 
                 try
                 {
@@ -90,20 +90,20 @@ namespace Melnozo.Win.Core.Utilities
                 }
                 catch (XmlException e)
                 {
-                    flag = false;
+                    isValid = false;
                     message = message + "ERROR: " + e.Message + Environment.NewLine;
                 }
             }
             catch
             {
-                flag = false;
+                isValid = false;
                 if (throwOnError)
                 {
                     throw;
                 }
             }
 
-            return flag;
+            return isValid;
         }
 
         /// <summary>
@@ -127,20 +127,20 @@ namespace Melnozo.Win.Core.Utilities
 
                 // Set before Compile so that the handler, which only clears it, decides the
                 // result.
-                flag = true;
+                isValid = true;
 
                 schemaSet.Compile();
             }
             catch
             {
-                flag = false;
+                isValid = false;
                 if (throwOnError)
                 {
                     throw;
                 }
             }
 
-            return flag;
+            return isValid;
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace Melnozo.Win.Core.Utilities
 
                 // Set after the reader is built and before reading; handler events during the read
                 // clear it.
-                flag = true;
+                isValid = true;
 
                 // Validation happens only as the document is read, so the whole input is consumed;
                 // the reader is never disposed.
@@ -176,14 +176,14 @@ namespace Melnozo.Win.Core.Utilities
             }
             catch
             {
-                flag = false;
+                isValid = false;
                 if (throwOnError)
                 {
                     throw;
                 }
             }
 
-            return flag;
+            return isValid;
         }
 
         /// <summary>
@@ -211,20 +211,20 @@ namespace Melnozo.Win.Core.Utilities
                 var root = XmlUtility.GetDocument(xml, throwOnError).DocumentElement;
                 var reader = XmlReader.Create(XmlUtility.GetStringReader("<!DOCTYPE " + root.Name + " [" + dtd + "]>" + root.OuterXml, throwOnError), settings);
 
-                flag = true;
+                isValid = true;
 
                 while (reader.Read()) { }
             }
             catch
             {
-                flag = false;
+                isValid = false;
                 if (throwOnError)
                 {
                     throw;
                 }
             }
 
-            return flag;
+            return isValid;
         }
     }
 }

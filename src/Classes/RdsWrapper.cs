@@ -338,7 +338,7 @@ namespace Melnozo.Win.Core.Classes
                 }
 
                 var session =
-                    sessions.FirstOrDefault(T => T.SessionId.Equals(sessionID));
+                    sessions.FirstOrDefault(t => t.SessionId.Equals(sessionID));
 
                 if (session != null)
                 {
@@ -392,7 +392,7 @@ namespace Melnozo.Win.Core.Classes
                 }
 
                 var session =
-                    sessions.FirstOrDefault(T => T.SessionId.Equals(sessionID));
+                    sessions.FirstOrDefault(t => t.SessionId.Equals(sessionID));
 
                 if (session != null)
                 {
